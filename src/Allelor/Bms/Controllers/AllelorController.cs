@@ -1,0 +1,69 @@
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Mvc;
+using System.IO;
+using System.Net;
+
+namespace Allelor.Bms.Controllers
+{
+    [Route("/api/allelor/proxy/")]
+    public class AllelorController : ControllerBase
+    {
+        public AllelorController() { }
+
+        [HttpGet("image")]
+        public void imageProxy([FromQuery] string path)
+        {
+            Response.ContentType = "image/jpeg";
+            //这里可以是任意图片类型
+            HttpWebRequest req = null;
+            HttpWebResponse res = null;
+            req = (HttpWebRequest)WebRequest.Create(path);
+            req.Timeout = 5000;
+            res = (HttpWebResponse)req.GetResponse();
+            Stream stream = res.GetResponseStream();
+            byte[] buffer = new byte[1024];
+            int correctLength = stream.Read(buffer, 0, buffer.Length);
+            var bodyControl = HttpContext.Features.Get<IHttpBodyControlFeature>();
+            if (bodyControl != null) bodyControl.AllowSynchronousIO = true;
+            Stream fs = Response.Body;
+            while (correctLength > 0)
+            {
+                fs.Write(buffer, 0, correctLength);
+                correctLength = stream.Read(buffer, 0, buffer.Length);
+            }
+            //完成下载
+            stream.Close();
+            stream.Dispose();
+
+            fs.Flush();
+        }
+
+        [HttpGet("file/download")]
+        public void download([FromQuery] string path)
+        {
+            Response.ContentType = "application/octet-stream";
+            HttpWebRequest req = null;
+            HttpWebResponse res = null;
+            req = (HttpWebRequest)WebRequest.Create(path);
+            req.Timeout = 5000;
+            res = (HttpWebResponse)req.GetResponse();
+            Stream stream = res.GetResponseStream();
+
+            byte[] buffer = new byte[1024];
+            int correctLength = stream.Read(buffer, 0, buffer.Length);
+            var bodyControl = HttpContext.Features.Get<IHttpBodyControlFeature>();
+            if (bodyControl != null) bodyControl.AllowSynchronousIO = true;
+            Stream fs = Response.Body;
+            while (correctLength > 0)
+            {
+                fs.Write(buffer, 0, correctLength);
+                correctLength = stream.Read(buffer, 0, buffer.Length);
+            }
+            //完成下载
+            stream.Close();
+            stream.Dispose();
+
+            fs.Flush();
+        }
+    }
+}
