@@ -79,7 +79,7 @@ namespace Allelor.Core
                             {
                                 return AllelorServiceFactory.builder(serviceProvider, type, attribute.scope);
                             };
-                            builder.Services.Add(new ServiceDescriptor(type, factory, attribute.scope));
+                            builder.Services.Add(new ServiceDescriptor(serviceType, factory, attribute.scope));
                             if (attribute.type == null && !string.IsNullOrEmpty(attribute.value))
                             {
                                 serviceMapping.Add(attribute.value, type);

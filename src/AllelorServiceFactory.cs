@@ -106,7 +106,7 @@ namespace Allelor.Core
 
                         if (value != null)
                         {
-                            parameterObjs.Add(value);
+                            parameterObjs.Add(Convert.ChangeType(value, param.ParameterType));
                         }
                         else
                         {

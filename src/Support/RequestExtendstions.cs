@@ -20,7 +20,7 @@ namespace Allelor.Core.Support
                 remoteIp = headers["X-Real-IP"].FirstOrDefault();
             if (string.IsNullOrEmpty(remoteIp) && headers.ContainsKey("X-Forwarded-For"))
                 remoteIp = headers["X-Forwarded-For"].FirstOrDefault();
-            else if (request.HttpContext.Connection.RemoteIpAddress != null)
+            if (string.IsNullOrEmpty(remoteIp) && request.HttpContext.Connection.RemoteIpAddress != null)
                 remoteIp = request.HttpContext.Connection.RemoteIpAddress.ToString();
             if (!string.IsNullOrEmpty(remoteIp) && remoteIp.Contains("::ffff:"))
                 remoteIp = remoteIp.Substring(7);

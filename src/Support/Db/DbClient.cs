@@ -59,7 +59,7 @@ namespace Allelor.Core.Support.Db
         /// <summary>
         /// Builds a fresh query on each call, so get, first and toPageList all reflect the current
         /// builder state. The column list takes precedence over the select expression when both are
-        /// set. Ordering entries are not applied here.
+        /// set. Ordering entries are applied in the order added.
         /// </summary>
         ISugarQueryable<ExpandoObject> createQueryable()
         {
@@ -80,6 +80,7 @@ namespace Allelor.Core.Support.Db
             {
                 result=result.Where(whereExpression, whereParamters);
             }
+            orderByExpressions.ForEach(item => result = result.OrderBy(item.name + " " + item.order));
             return result;
         }
         public List<Dictionary<string, object>> get()

@@ -1,0 +1,11 @@
+using Allelor.Core;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Services.AddControllers();
+builder.createAllelorAppliction(allelor => { });
+var app = builder.Build();
+app.useAllelorException();
+app.MapControllers();
+app.Run();
+
+public partial class Program { }
