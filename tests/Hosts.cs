@@ -1,7 +1,9 @@
+using System.Text;
 using System.Text.Json;
 using Allelor.Core;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,9 +21,18 @@ namespace Allelor.Tests
 		public static readonly WebApplication framework = createFramework();
 		public static readonly WebApplicationFactory<Program> program = createProgram();
 
+		/// <summary>The repository's root, where the stand-ins keep their files.</summary>
+		public static readonly string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+
 		public static T get<T>() => framework.Services.GetRequiredService<T>();
 
 		public static Dictionary<string, string> result(string state, string msg) => new() { ["state"] = state, ["msg"] = msg };
+
+		public static IFormFile upload(string name, string content)
+		{
+			var bytes = Encoding.UTF8.GetBytes(content);
+			return new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", name);
+		}
 
 		public static async Task<Dictionary<string, string>> read(HttpResponseMessage response)
 		{

@@ -33,7 +33,7 @@ namespace SqlSugar
 		string orderBy;
 		readonly DynamicParameters parameters = new DynamicParameters();
 
-		/// <summary>A raw SQL, wrapped as a derived table when paged or counted.</summary>
+		/// <summary>A raw SQL: a page appends its LIMIT (a derived table would lose the SQL's ORDER BY on MariaDB), a count wraps it.</summary>
 		public SugarQueryable(SqlSugarScope scope, string sql)
 		{
 			this.scope = scope;
@@ -79,7 +79,7 @@ namespace SqlSugar
 		{
 			if (sql != null)
 			{
-				return limit == "" ? sql : "SELECT * FROM (" + sql + ") sugar_t" + limit;
+				return sql + limit;
 			}
 			return "SELECT " + select + " FROM " + table + (where == null ? "" : " WHERE " + where) + (orderBy == null ? "" : " ORDER BY " + orderBy) + limit;
 		}

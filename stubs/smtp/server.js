@@ -23,4 +23,6 @@ new SMTPServer({
 		const file = path.join(mail, Date.now() + '-' + session.id + '.eml');
 		stream.pipe(fs.createWriteStream(file)).on('finish', () => callback());
 	},
-}).listen(email.port, email.host, () => console.log('SMTP stand-in on ' + email.host + ':' + email.port));
+})
+	.on('error', error => console.error(error.message))
+	.listen(email.port, email.host, () => console.log('SMTP stand-in on ' + email.host + ':' + email.port));
