@@ -7,5 +7,3 @@ var app = builder.Build();
 app.useAllelorException();
 app.MapControllers();
 app.Run();
-
-public partial class Program { }
