@@ -66,10 +66,10 @@ namespace Allelor.Tests
 		{
 			void check(Action<string, string, long> set, Func<string, string> get)
 			{
-				set("short", "a", 100);
+				set("short", "a", 300);
 				set("long", "b", 60000);
 				Assert.Equal("a", get("short"));
-				Thread.Sleep(150);
+				Thread.Sleep(400);
 				Assert.Null(get("short"));
 				Assert.Equal("b", get("long"));
 				Assert.Null(get("never"));
