@@ -56,13 +56,13 @@ namespace Allelor.Core
         /// <summary>
         /// 初始化
         /// </summary>
-       public async void initialization()
+       public void initialization()
         {
 
             if (!initialized)
             {
                 initialized = true;
-                IScheduler scheduler = await schedulerFactory.GetScheduler();
+                IScheduler scheduler = schedulerFactory.GetScheduler().GetAwaiter().GetResult();
                 //注入组件
                 foreach (var assembly in assemblys)
                 {
@@ -95,7 +95,7 @@ namespace Allelor.Core
                                 .WithCronSchedule(scheduledExpress.expresstion)
                                 .Build();
                                 IJobDetail jobDetail = JobBuilder.Create(type).Build();
-                                await scheduler.ScheduleJob(jobDetail, trigger);
+                                scheduler.ScheduleJob(jobDetail, trigger).GetAwaiter().GetResult();
                             }
                            
                         }

@@ -51,6 +51,8 @@ namespace Allelor.Core
         {
             try
             {
+                if (context.Request.HasJsonContentType())
+                    context.Request.EnableBuffering();
                 await nextHandle(context);
             }
             catch (Exception ex)
@@ -75,6 +77,7 @@ namespace Allelor.Core
 
                     if (context.Request.HasJsonContentType())
                     {
+                        context.Request.Body.Position = 0;
                         StreamReader stream = new StreamReader(context.Request.Body);
                         var bodyData = await stream.ReadToEndAsync();
                         

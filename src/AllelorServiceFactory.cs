@@ -61,7 +61,7 @@ namespace Allelor.Core
                             }
                             else if (property.PropertyType == typeof(bool))
                             {
-                                property.SetValue(context, value.ToString() == "True");
+                                property.SetValue(context, string.Equals(value.ToString(), "True", StringComparison.OrdinalIgnoreCase));
                             }
                         }
                     }

@@ -11,12 +11,12 @@ namespace Allelor.Core
     {
         public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next)
         {
-            return async (app) =>
+            return (app) =>
             {
                 var schedulerFactory = app.ApplicationServices.GetService<ISchedulerFactory>();
-                var scheduler = await schedulerFactory.GetScheduler();
+                var scheduler = schedulerFactory.GetScheduler().GetAwaiter().GetResult();
                 scheduler.JobFactory = app.ApplicationServices.GetService<IJobFactory>();
-                await scheduler.Start();
+                scheduler.Start().GetAwaiter().GetResult();
                 next(app);
             };
         }

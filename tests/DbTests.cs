@@ -93,6 +93,7 @@ namespace Allelor.Tests
 			Assert.Null(table().where("kind = @kind", new { kind = 9 }).first());
 
 			Assert.Equal(1, table().update(new Dictionary<string, object> { ["id"] = 1, ["name"] = "changed" }));
+			Assert.Equal(2, table().where("kind = @kind", new { kind = 2 }).update(new Dictionary<string, object> { ["name"] = "z" }));
 			Assert.Equal(1, table().where("code = @code", new { code = "b" }).delete());
 			Assert.Equal(new[] { "changed", "z" }, column("SELECT name FROM t_item ORDER BY id", "name"));
 		}

@@ -18,6 +18,7 @@ namespace Allelor.Tests
 			probe.Stop();
 			var listener = new HttpListener();
 			listener.Prefixes.Add(prefix);
+			listener.Prefixes.Add(prefix.Replace("127.0.0.1", "localhost"));
 			listener.Start();
 			Task.Run(async () =>
 			{
@@ -43,6 +44,9 @@ namespace Allelor.Tests
 			Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 			Assert.Equal(file, await response.Content.ReadAsByteArrayAsync());
 			if (contentType != null) Assert.Equal(contentType, response.Content.Headers.ContentType.MediaType);
+
+			var refused = await Hosts.program.CreateClient().GetAsync(route + "?path=" + origin.Replace("127.0.0.1", "localhost") + "file.bin");
+			Assert.Equal(Hosts.result("1", "请求错误"), await Hosts.read(refused));
 		}
 
 		[Fact]

@@ -19,7 +19,7 @@ namespace Allelor.Tests
 		public void signServiceCreatesAndVerifies()
 		{
 			var sign = Hosts.get<SignService>();
-			Assert.Equal("91acae92f3df6b1d357fb17d508e6910", sign.create(new() { ["a"] = "1", ["B"] = "2", ["empty"] = "", ["sign"] = "x" }));
+			Assert.Equal("3083273a40c65046ee313c2da76b1bbe", sign.create(new() { ["a"] = "1", ["B"] = "2", ["empty"] = "", ["sign"] = "x" }));
 
 			string now = DateTimeOffset.Now.ToUnixTimeMilliseconds().ToString();
 			string old = DateTimeOffset.Now.AddHours(-1).ToUnixTimeMilliseconds().ToString();
@@ -33,6 +33,7 @@ namespace Allelor.Tests
 			Assert.Equal((false, 4), sign.fullVerify(new() { ["timestamp"] = now }));
 			Assert.True(sign.verify(signed(now)));
 			Assert.False(sign.verify(wrong));
+			Assert.ThrowsAny<Exception>(() => new SignService().create(new() { ["a"] = "1" }));
 		}
 
 		[Fact]
@@ -48,6 +49,7 @@ namespace Allelor.Tests
 			{
 				Assert.Equal("invalid token", Assert.ThrowsAny<Exception>(() => jwt.readToken(other.createToken(claims))).Message);
 			}
+			Assert.ThrowsAny<Exception>(() => new JwtService().createToken(claims));
 		}
 
 		[Fact]
@@ -59,6 +61,7 @@ namespace Allelor.Tests
 			Assert.Equal("v", safety.decrypt(safety.encrypt("v", "a secret of over sixteen characters"), "a secret of over sixteen"));
 			Assert.NotEqual(safety.encrypt("v"), safety.encrypt("v"));
 			Assert.ThrowsAny<Exception>(() => safety.decrypt(safety.encrypt("v", "right"), "wrong"));
+			Assert.ThrowsAny<Exception>(() => safety.decrypt(safety.encrypt("v"), "allelor"));
 		}
 
 		[Fact]
@@ -104,6 +107,7 @@ namespace Allelor.Tests
 			Assert.Equal("中文", "5Lit5paH".decodeBase64());
 			Assert.Equal("userNameId", "user_name_id".toCamel());
 			Assert.Equal("UserName", "user-name".toCamel('-', true));
+			Assert.Equal("userName", "user_name_".toCamel());
 			Assert.Equal("a#b#", "a1b22".replaceAll("[0-9]+", "#"));
 			Assert.Equal("900150983CD24FB0D6963F7D28E17F72", "abc".toMd5());
 
@@ -122,6 +126,8 @@ namespace Allelor.Tests
 			Assert.Equal(typeof(IGreeter), typeof(Greeter).GetCustomAttributeValue<AllelorService, Type>(attribute => attribute.type));
 			Assert.Equal("allelor:storage:drive", typeof(FileStorageService).GetCustomAttributeValue<AllelorSettingValue, string>(attribute => attribute.value, "drive"));
 			Assert.Null(typeof(NamedService).GetCustomAttributeValue<AllelorSettingValue, string>(attribute => attribute.value));
+			Assert.Equal("named", typeof(NamedService).GetCustomAttributeValue<AllelorService, string>(attribute => attribute.value));
+			Assert.Equal("Singleton", typeof(NamedService).GetCustomAttributeValue<AllelorService, string>(attribute => attribute.scope.ToString()));
 
 			string ip(string header, string value, string connection)
 			{

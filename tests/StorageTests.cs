@@ -27,8 +27,12 @@ namespace Allelor.Tests
 			Assert.Equal("/uploads/" + day + "kept.txt", kept);
 			Assert.Equal("kept", File.ReadAllText(Path.Combine(root, kept.TrimStart('/'))));
 
-			var refused = await Assert.ThrowsAsync<Exception>(() => storage.save(Hosts.upload("run.exe", "x"), true));
-			Assert.Equal("违法上传！", refused.Message);
+			Assert.EndsWith(".JPG", await storage.save(Hosts.upload("PHOTO.JPG", "upper"), true));
+			foreach (string name in new[] { "run.exe", "page.html" })
+			{
+				var refused = await Assert.ThrowsAsync<Exception>(() => storage.save(Hosts.upload(name, "x"), true));
+				Assert.Equal("违法上传！", refused.Message);
+			}
 		}
 
 		[Fact]

@@ -51,16 +51,16 @@ namespace Allelor.Core.Filters
 						Dictionary<string, object> bodyDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(content, new JsonSerializerSettings()
 						{
 							DateParseHandling=DateParseHandling.None
-						});
+						}) ?? new Dictionary<string, object>();
 						foreach (KeyValuePair<string, object> item1 in bodyDic)
 						{
 							if (item1.Value!=null &&( item1.Value.GetType().Equals(typeof(JArray)) 
 								|| item1.Value.GetType().Equals(typeof(JObject)))) {
-								dictionary.Add(item1.Key, JsonConvert.SerializeObject(item1.Value));
+								dictionary[item1.Key] = JsonConvert.SerializeObject(item1.Value);
 							}
 							else
 							{
-								dictionary.Add(item1.Key, item1.Value?.ToString());
+								dictionary[item1.Key] = item1.Value?.ToString();
 							}
 						}
 					}
@@ -68,7 +68,7 @@ namespace Allelor.Core.Filters
 					{
 						foreach (var item in context.HttpContext.Request.Form)
 						{
-							dictionary.Add(item.Key, (string)item.Value);
+							dictionary[item.Key] = (string)item.Value;
 						}
 					}
 				}

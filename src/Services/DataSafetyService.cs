@@ -11,6 +11,12 @@ namespace Allelor.Core.Services
     public class DataSafetyService
     {
         /// <summary>
+        /// The secret of the one-argument encrypt and decrypt.
+        /// </summary>
+        [AllelorSettingValue("allelor:safety:secret")]
+        public string secret { get; set; }
+
+        /// <summary>
         /// Forces the secret to 16 characters, giving an AES-128 key when ASCII. Longer input is
         /// cut. Shorter input is padded with "A", "B", ... e.g. "allelor" (8) becomes
         /// "allelorABCDEFGH". Multi-byte characters yield more than 16 UTF-8 bytes, and Aes
@@ -103,7 +109,7 @@ namespace Allelor.Core.Services
         }
         public string encrypt(string val)
         {
-              return  this.encrypt(val, "allelor");
+              return  this.encrypt(val, secret);
         }
         /// <summary>
         /// Reverses encrypt. It throws on malformed Base64 or JSON, on missing keys, or when the
@@ -121,7 +127,7 @@ namespace Allelor.Core.Services
         }
         public string decrypt(string val)
         {
-            return this.decrypt(val, "allelor");
+            return this.decrypt(val, secret);
         }
     }
 }

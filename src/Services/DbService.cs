@@ -95,16 +95,16 @@ namespace Allelor.Core.Services
         }
 
         /// <summary>
-        /// Rewrites only the first "select", case-insensitively, to "SELECT TOP 100 PERCENT",
-        /// because SQL Server rejects ORDER BY in a subquery without TOP, and paging wraps the SQL
-        /// as one. The first match can sit inside an identifier such as "selected_at".
+        /// Rewrites only the first whole word "select", case-insensitively, with its DISTINCT if
+        /// any, to "SELECT TOP 100 PERCENT", because SQL Server rejects ORDER BY in a subquery
+        /// without TOP, and paging wraps the SQL as one.
         /// totalRecCount receives the unpaged row count.
         /// </summary>
         public List<Dictionary<string, object>> queryPageList(string sql,int pageNo,int pageRecCount,ref int totalRecCount, object paramters = null)
         {
             if (this.dbType == "sqlServer")
             {
-                sql = new Regex(@"select", RegexOptions.IgnoreCase).Replace(sql, "SELECT TOP 100 PERCENT", 1);
+                sql = new Regex(@"\bselect(\s+distinct)?\b", RegexOptions.IgnoreCase).Replace(sql, "SELECT$1 TOP 100 PERCENT", 1);
             }
             return  this.sugarClient.SqlQueryable<ExpandoObject>(getFormatSql(sql)).AddParameters(paramters).ToPageList(pageNo, pageRecCount,ref totalRecCount).Select(item => new Dictionary<string, object>(item)).ToList();
 
@@ -116,7 +116,7 @@ namespace Allelor.Core.Services
         {
             if (this.dbType == "sqlServer")
             {
-                sql = new Regex(@"select", RegexOptions.IgnoreCase).Replace(sql, "SELECT TOP 100 PERCENT", 1);
+                sql = new Regex(@"\bselect(\s+distinct)?\b", RegexOptions.IgnoreCase).Replace(sql, "SELECT$1 TOP 100 PERCENT", 1);
             }
             return this.sugarClient.SqlQueryable<ExpandoObject>(getFormatSql(sql)).AddParameters(paramters).ToPageList(pageNo, pageRecCount).Select(item => new Dictionary<string, object>(item)).ToList();
 

@@ -16,7 +16,7 @@ namespace Allelor.Core.Services {
 
 		// 允许上传的文件后缀
 		[AllelorSettingValue("allelor:storage:suffix")]
-		public string suffix { get; set; } = "jpg,jpeg,png,gif,mp3,mp4,txt,excel,cvs,html,js,css";
+		public string suffix { get; set; } = "jpg,jpeg,png,gif,mp3,mp4,txt,excel,cvs,css";
 
 		// 文件最大允许上传的字节数
 		[AllelorSettingValue("allelor:storage:max")]
@@ -60,8 +60,8 @@ namespace Allelor.Core.Services {
 
 		public async Task<string> save(IFormFile file,bool isRandomFileName)
 		{
-			long fileSize = file.Length / 1024 / 1024;
-			if (fileSize > maxFileSize)
+			long fileSize = file.Length;
+			if (fileSize > maxFileSize * 1024L * 1024)
 			{
 				throw new Exception("超过最大允许上传的文件大小！");
 			}
@@ -69,7 +69,7 @@ namespace Allelor.Core.Services {
 			string fileName = file.FileName;
 			string suffix = fileName.Substring(fileName.LastIndexOf(".") + 1);
 			string subDir = DateTime.Now.ToString("yyyy/MM/dd") + "/";
-			if (!Array.Exists(this.suffix.Split(','), s => s.Trim() == suffix))
+			if (!Array.Exists(this.suffix.Split(','), s => string.Equals(s.Trim(), suffix, StringComparison.OrdinalIgnoreCase)))
 			{
 				throw new Exception("违法上传！");
 			}

@@ -13,7 +13,7 @@ namespace Allelor.Core.Services {
 
 
 		[AllelorSettingValue("allelor:jwt:key")]
-		public string key { get; set; }= "jwt-signing-key-placeholder-00000000";
+		public string key { get; set; }
 
 		[AllelorSettingValue("allelor:jwt:issuer")]
 		public string issuer { get; set; }= "issuer";

@@ -14,7 +14,7 @@ namespace Allelor.Core.Services
 		public string expiresIn { get; set; } = "5";
 
 		[AllelorSettingValue("allelor:sign:secret")]
-		public string secret { get; set; } = "allelor";
+		public string secret { get; set; }
 
 		public SignService build(string secret,int expiresIn)
 		{
@@ -27,7 +27,8 @@ namespace Allelor.Core.Services
 
 
 		public string create(Dictionary<string, string> paramList) {
-			
+			if (string.IsNullOrEmpty(secret))
+				throw new Exception("未配置签名密钥！");
 			string[] keys = (from k in paramList.Keys select k).ToArray();
 			string str1 = "";
 			Array.Sort(keys, string.CompareOrdinal);
@@ -55,13 +56,13 @@ namespace Allelor.Core.Services
 			}
 
 			string signTime = paramList.ContainsKey("timestamp") && paramList["timestamp"] != null ? paramList["timestamp"] : "";
-			if (string.IsNullOrEmpty(signTime))
+			if (string.IsNullOrEmpty(signTime) || !long.TryParse(signTime, out long time))
 			{
 				return (false, 3);
 			}
 
 			long nowTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-			if (nowTime > (long.Parse(signTime) + (long.Parse(expiresIn) * 1000))) {
+			if (nowTime > (time + (long.Parse(expiresIn) * 1000))) {
 				return (false, 2);
 			}
 

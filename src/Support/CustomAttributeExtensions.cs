@@ -58,7 +58,7 @@ namespace Allelor.Core.Support
         /// <returns></returns>  
         private static TReturn _GetAttributeValue<TAttribute, TReturn>(Type sourceType, Func<TAttribute, TReturn> attributeValueAction, string propertyName) where TAttribute : Attribute
         {
-            string key = BuildKey<TAttribute>(sourceType, propertyName);
+            string key = BuildKey<TAttribute>(sourceType, propertyName) + "#" + attributeValueAction.Method.MethodHandle.Value;
             TReturn attribute = GetValue(sourceType, attributeValueAction, propertyName);
             if (attribute != null)
             {

@@ -50,12 +50,12 @@ namespace Allelor.Core.Support
                 var val = match.Value;
                 while (val.IndexOf(delimiter) >= 0)
                 {
-                    var trim = val.Substring(val.IndexOf(delimiter), 2);
+                    var trim = val.Substring(val.IndexOf(delimiter), Math.Min(2, val.Length - val.IndexOf(delimiter)));
                     val = val.Replace(trim, trim.Trim(delimiter).ToUpper());
                     str = str.Replace(trim, trim.Trim(delimiter).ToUpper());
                 }
             }
-            return firstCharToUpper ? str[0].ToString().ToUpper() + str.Substring(1) : str;
+            return firstCharToUpper && str.Length > 0 ? str[0].ToString().ToUpper() + str.Substring(1) : str;
 
         }
 

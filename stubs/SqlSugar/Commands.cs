@@ -71,6 +71,8 @@ namespace SqlSugar
 		readonly List<Dictionary<string, object>> rows;
 		string table;
 		string[] whereColumns;
+		string where;
+		object whereParameters;
 		internal Updateable(SqlSugarScope scope, List<Dictionary<string, object>> rows)
 		{
 			this.scope = scope;
@@ -89,12 +91,24 @@ namespace SqlSugar
 			return this;
 		}
 
-		/// <summary>Writes the columns other than the where columns, matching rows on those; without them, on the table's primary key.</summary>
+		public Updateable Where(string whereExpression, object parameters = null)
+		{
+			where = whereExpression;
+			whereParameters = parameters;
+			return this;
+		}
+
+		/// <summary>Writes the columns other than the where columns, matching rows on those; else on the where expression; else on the table's primary key.</summary>
 		public int ExecuteCommand()
 		{
-			var keys = whereColumns ?? scope.Ado.SqlQuery<string>("SELECT COLUMN_NAME FROM information_schema.KEY_COLUMN_USAGE WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @table AND CONSTRAINT_NAME = 'PRIMARY' ORDER BY ORDINAL_POSITION", new { table }).ToArray();
-			return rows.Sum(row => scope.Ado.ExecuteCommand("UPDATE " + table + " SET " + string.Join(",", row.Keys.Except(keys).Select(k => Rows.column(k) + "=@" + k))
-				+ " WHERE " + string.Join(" AND ", keys.Select(k => Rows.column(k) + "=@" + k)), row));
+			var keys = whereColumns ?? (where != null ? new string[0] : scope.Ado.SqlQuery<string>("SELECT COLUMN_NAME FROM information_schema.KEY_COLUMN_USAGE WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @table AND CONSTRAINT_NAME = 'PRIMARY' ORDER BY ORDINAL_POSITION", new { table }).ToArray());
+			return rows.Sum(row =>
+			{
+				var parameters = new DynamicParameters(row);
+				parameters.AddDynamicParams(whereParameters);
+				return scope.Ado.ExecuteCommand("UPDATE " + table + " SET " + string.Join(",", row.Keys.Except(keys).Select(k => Rows.column(k) + "=@" + k))
+					+ " WHERE " + (whereColumns == null && where != null ? where : string.Join(" AND ", keys.Select(k => Rows.column(k) + "=@" + k))), parameters);
+			});
 		}
 	}
 

@@ -109,7 +109,10 @@ namespace Allelor.Core.Support.Db
         {
 
             var updateable = sugarClient.Updateable(data).AS(tableName);
-            
+            if (!string.IsNullOrEmpty(whereExpression))
+            {
+                updateable = updateable.Where(whereExpression, whereParamters);
+            }
             return updateable.ExecuteCommand();
         }
         /// <summary>

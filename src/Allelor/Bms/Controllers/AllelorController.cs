@@ -1,3 +1,5 @@
+using Allelor.Core.Ioc;
+using Allelor.Core.Support;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using System.IO;
@@ -10,16 +12,22 @@ namespace Allelor.Bms.Controllers
     {
         public AllelorController() { }
 
+        /// <summary>
+        /// 代理可访问的内网主机（逗号分隔）
+        /// </summary>
+        [AllelorSettingValue("allelor:proxy:allowedHosts")]
+        public string allowedHosts { get; set; }
+
         [HttpGet("image")]
         public void imageProxy([FromQuery] string path)
         {
             Response.ContentType = "image/jpeg";
             //这里可以是任意图片类型
             HttpWebRequest req = null;
-            HttpWebResponse res = null;
+            Tools.checkProxyUrl(path, allowedHosts);
             req = (HttpWebRequest)WebRequest.Create(path);
             req.Timeout = 5000;
-            res = (HttpWebResponse)req.GetResponse();
+            using HttpWebResponse res = (HttpWebResponse)req.GetResponse();
             Stream stream = res.GetResponseStream();
             byte[] buffer = new byte[1024];
             int correctLength = stream.Read(buffer, 0, buffer.Length);
@@ -43,10 +51,10 @@ namespace Allelor.Bms.Controllers
         {
             Response.ContentType = "application/octet-stream";
             HttpWebRequest req = null;
-            HttpWebResponse res = null;
+            Tools.checkProxyUrl(path, allowedHosts);
             req = (HttpWebRequest)WebRequest.Create(path);
             req.Timeout = 5000;
-            res = (HttpWebResponse)req.GetResponse();
+            using HttpWebResponse res = (HttpWebResponse)req.GetResponse();
             Stream stream = res.GetResponseStream();
 
             byte[] buffer = new byte[1024];

@@ -2,6 +2,7 @@ using Amazon.S3.Model;
 using Allelor.Core;
 using Allelor.Core.Ioc;
 using Allelor.Core.Services;
+using Allelor.Core.Support;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using System;
@@ -19,6 +20,12 @@ namespace Allelor.Bms.Controllers
         /// </summary>
         [AllelorInject]
         public FileStorageService fileStorage { get; set; }
+        /// <summary>
+        /// 代理可访问的内网主机（逗号分隔）
+        /// </summary>
+        [AllelorSettingValue("allelor:proxy:allowedHosts")]
+        public string allowedHosts { get; set; }
+        static readonly HttpClient httpClient = new HttpClient();
         /// <summary>
         /// s3文件代理
         /// </summary>
@@ -40,7 +47,7 @@ namespace Allelor.Bms.Controllers
         public async Task<Stream> imageProxy([FromQuery] string path)
         {
 
-            var httpClient = new HttpClient();
+            Tools.checkProxyUrl(path, allowedHosts);
             return await httpClient.GetStreamAsync(path);
         }
         /// <summary>
@@ -51,7 +58,7 @@ namespace Allelor.Bms.Controllers
         [HttpGet("res/download")]
         public async Task<Stream> download([FromQuery]string path)
         {
-            var httpClient = new HttpClient();
+            Tools.checkProxyUrl(path, allowedHosts);
             Response.ContentType = "application/octet-stream";
 
             return await httpClient.GetStreamAsync(path);

@@ -57,11 +57,11 @@ namespace Allelor.Mod.Bms.Services
             // 设置服务器地址
             using (SmtpClient smtp = new SmtpClient())
             {
+                smtp.Timeout = 5000;
                 smtp.Connect(host, port, true);
                 smtp.Authenticate(defaultSenderAddress, defaultSenderPassword);// 发件人账和密码
                 smtp.Send(message);
                 smtp.Disconnect(true);
-                smtp.Timeout = 5000;
 
             }
 
