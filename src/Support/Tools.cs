@@ -28,6 +28,10 @@ namespace Allelor.Core.Support
             return s;
         }
 
+        // 本机、内网、链路本地与未指定地址
+        static readonly IPNetwork[] internalNetworks = Array.ConvertAll(new[] { "0.0.0.0/8", "10.0.0.0/8", "100.64.0.0/10", "127.0.0.0/8", "169.254.0.0/16", "172.16.0.0/12",
+            "192.168.0.0/16", "::/128", "::1/128", "fc00::/7", "fe80::/10", "fec0::/10" }, IPNetwork.Parse);
+
         /// <summary>
         /// Lets a proxy fetch only http and https addresses whose host resolves to no loopback,
         /// private, link-local or unspecified address. Hosts listed in allowedHosts (comma
@@ -47,9 +51,7 @@ namespace Allelor.Core.Support
             foreach (IPAddress address in Dns.GetHostAddresses(uri.DnsSafeHost))
             {
                 IPAddress ip = address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
-                byte[] b = ip.GetAddressBytes();
-                if (IPAddress.IsLoopback(ip) || ip.Equals(IPAddress.IPv6Any) || ip.IsIPv6LinkLocal || ip.IsIPv6SiteLocal || ip.IsIPv6UniqueLocal
-                    || (b.Length == 4 && (b[0] == 0 || b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] < 32) || (b[0] == 192 && b[1] == 168) || (b[0] == 169 && b[1] == 254) || (b[0] == 100 && b[1] >= 64 && b[1] < 128))))
+                if (Array.Exists(internalNetworks, network => network.Contains(ip)))
                 {
                     throw new Exception("违法代理地址！");
                 }

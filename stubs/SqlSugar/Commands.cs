@@ -102,12 +102,12 @@ namespace SqlSugar
 		public int ExecuteCommand()
 		{
 			var keys = whereColumns ?? (where != null ? new string[0] : scope.Ado.SqlQuery<string>("SELECT COLUMN_NAME FROM information_schema.KEY_COLUMN_USAGE WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @table AND CONSTRAINT_NAME = 'PRIMARY' ORDER BY ORDINAL_POSITION", new { table }).ToArray());
+			string condition = keys.Length > 0 ? string.Join(" AND ", keys.Select(k => Rows.column(k) + "=@" + k)) : where;
 			return rows.Sum(row =>
 			{
 				var parameters = new DynamicParameters(row);
 				parameters.AddDynamicParams(whereParameters);
-				return scope.Ado.ExecuteCommand("UPDATE " + table + " SET " + string.Join(",", row.Keys.Except(keys).Select(k => Rows.column(k) + "=@" + k))
-					+ " WHERE " + (whereColumns == null && where != null ? where : string.Join(" AND ", keys.Select(k => Rows.column(k) + "=@" + k))), parameters);
+				return scope.Ado.ExecuteCommand("UPDATE " + table + " SET " + string.Join(",", row.Keys.Except(keys).Select(k => Rows.column(k) + "=@" + k)) + " WHERE " + condition, parameters);
 			});
 		}
 	}
