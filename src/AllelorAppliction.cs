@@ -127,10 +127,10 @@ namespace Allelor.Core
         public object Create(ControllerContext context)
         {
             var serviceProvider = context.HttpContext.RequestServices;
-            var queriedType = context.ActionDescriptor.ControllerTypeInfo.AsType();
+            var controllerType = context.ActionDescriptor.ControllerTypeInfo.AsType();
             var controller = originalControllerActivator.Create(context);
 
-            AllelorServiceFactory.propertyInjection(serviceProvider, queriedType, controller);
+            AllelorServiceFactory.propertyInjection(serviceProvider, controllerType, controller);
 
             return controller;
         }

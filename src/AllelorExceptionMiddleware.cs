@@ -78,8 +78,8 @@ namespace Allelor.Core
                     if (context.Request.HasJsonContentType())
                     {
                         context.Request.Body.Position = 0;
-                        StreamReader stream = new StreamReader(context.Request.Body);
-                        var bodyData = await stream.ReadToEndAsync();
+                        StreamReader reader = new StreamReader(context.Request.Body);
+                        var bodyData = await reader.ReadToEndAsync();
                         
                         if (!string.IsNullOrEmpty(bodyData))
                         {

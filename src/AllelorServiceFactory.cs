@@ -15,7 +15,7 @@ namespace Allelor.Core
         static ConcurrentDictionary<Type, ServiceLifetime> ServiceLifetimeMap = new ConcurrentDictionary<Type, ServiceLifetime>();
 
 
-        public static void propertyInjection(IServiceProvider serviceProvider, Type type, object context)
+        public static void propertyInjection(IServiceProvider serviceProvider, Type type, object instance)
         {
             var properties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
             foreach (PropertyInfo property in properties)
@@ -28,7 +28,7 @@ namespace Allelor.Core
                     {
                         AllelorServiceFactory.propertyInjection(serviceProvider, injtype, service);
                     }
-                    property.SetValue(context, service);
+                    property.SetValue(instance, service);
                 }
                 else if (property.IsDefined(typeof(AllelorSettingValue), true))
                 {
@@ -41,27 +41,27 @@ namespace Allelor.Core
                         {
                             if (property.PropertyType == typeof(int))
                             {
-                                property.SetValue(context, int.Parse(value.ToString()));
+                                property.SetValue(instance, int.Parse(value.ToString()));
                             }
                             else if (property.PropertyType == typeof(long))
                             {
-                                property.SetValue(context, long.Parse(value.ToString()));
+                                property.SetValue(instance, long.Parse(value.ToString()));
                             }
                             else if (property.PropertyType == typeof(float))
                             {
-                                property.SetValue(context, float.Parse(value.ToString()));
+                                property.SetValue(instance, float.Parse(value.ToString()));
                             }
                             else if (property.PropertyType == typeof(double))
                             {
-                                property.SetValue(context, double.Parse(value.ToString()));
+                                property.SetValue(instance, double.Parse(value.ToString()));
                             }
                             else if (property.PropertyType == typeof(String))
                             {
-                                property.SetValue(context, value.ToString());
+                                property.SetValue(instance, value.ToString());
                             }
                             else if (property.PropertyType == typeof(bool))
                             {
-                                property.SetValue(context, string.Equals(value.ToString(), "True", StringComparison.OrdinalIgnoreCase));
+                                property.SetValue(instance, string.Equals(value.ToString(), "True", StringComparison.OrdinalIgnoreCase));
                             }
                         }
                     }

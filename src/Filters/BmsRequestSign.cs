@@ -52,15 +52,15 @@ namespace Allelor.Core.Filters
 						{
 							DateParseHandling=DateParseHandling.None
 						}) ?? new Dictionary<string, object>();
-						foreach (KeyValuePair<string, object> item1 in bodyDic)
+						foreach (KeyValuePair<string, object> field in bodyDic)
 						{
-							if (item1.Value!=null &&( item1.Value.GetType().Equals(typeof(JArray)) 
-								|| item1.Value.GetType().Equals(typeof(JObject)))) {
-								dictionary[item1.Key] = JsonConvert.SerializeObject(item1.Value);
+							if (field.Value!=null &&( field.Value.GetType().Equals(typeof(JArray)) 
+								|| field.Value.GetType().Equals(typeof(JObject)))) {
+								dictionary[field.Key] = JsonConvert.SerializeObject(field.Value);
 							}
 							else
 							{
-								dictionary[item1.Key] = item1.Value?.ToString();
+								dictionary[field.Key] = field.Value?.ToString();
 							}
 						}
 					}

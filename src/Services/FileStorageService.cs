@@ -67,13 +67,13 @@ namespace Allelor.Core.Services {
 			}
 
 			string fileName = file.FileName;
-			string suffix = fileName.Substring(fileName.LastIndexOf(".") + 1);
+			string fileSuffix = fileName.Substring(fileName.LastIndexOf(".") + 1);
 			string subDir = DateTime.Now.ToString("yyyy/MM/dd") + "/";
-			if (!Array.Exists(this.suffix.Split(','), s => string.Equals(s.Trim(), suffix, StringComparison.OrdinalIgnoreCase)))
+			if (!Array.Exists(this.suffix.Split(','), s => string.Equals(s.Trim(), fileSuffix, StringComparison.OrdinalIgnoreCase)))
 			{
 				throw new Exception("违法上传！");
 			}
-			fileName = isRandomFileName ? Guid.NewGuid().ToString() + "." + suffix : fileName.Substring(Math.Max(fileName.LastIndexOf('/'), fileName.LastIndexOf('\\')) + 1);
+			fileName = isRandomFileName ? Guid.NewGuid().ToString() + "." + fileSuffix : fileName.Substring(Math.Max(fileName.LastIndexOf('/'), fileName.LastIndexOf('\\')) + 1);
 
 
 			string fileSaveDir = saveDir + subDir;

@@ -30,14 +30,14 @@ namespace Allelor.Core.Services {
 
 		public string createToken(IEnumerable<Claim> claims)
 		{
-			SymmetricSecurityKey key= new SymmetricSecurityKey(Encoding.UTF8.GetBytes(this.key));
+			SymmetricSecurityKey signingKey= new SymmetricSecurityKey(Encoding.UTF8.GetBytes(this.key));
 
 			return jwtSecurity.WriteToken(new JwtSecurityToken(issuer: issuer,
 											   audience: audience,
 											   claims: claims,
 											   notBefore: DateTime.UtcNow,
 											   expires: DateTime.UtcNow.AddSeconds(expiresIn * 60),
-											   signingCredentials: new SigningCredentials(key, SecurityAlgorithms.HmacSha256)
+											   signingCredentials: new SigningCredentials(signingKey, SecurityAlgorithms.HmacSha256)
 
 				)).ToString();
 		}

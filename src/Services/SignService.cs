@@ -30,19 +30,19 @@ namespace Allelor.Core.Services
 			if (string.IsNullOrEmpty(secret))
 				throw new Exception("未配置签名密钥！");
 			string[] keys = (from k in paramList.Keys select k).ToArray();
-			string str1 = "";
+			string query = "";
 			Array.Sort(keys, string.CompareOrdinal);
 			foreach (string key in keys)
 			{
-				string str2 = paramList[key];
-				if (!string.IsNullOrEmpty(str2) && key != "sign")
+				string value = paramList[key];
+				if (!string.IsNullOrEmpty(value) && key != "sign")
 				{
-					if (!string.IsNullOrEmpty(str1))
-						str1 += "&";
-					str1 = str1 + key + "=" + str2;
+					if (!string.IsNullOrEmpty(query))
+						query += "&";
+					query = query + key + "=" + value;
 				}
 			}
-			return SecurityExd.toMd5((StringExtensions.encodeBase64(str1) + "#" + secret)).ToLower();
+			return SecurityExd.toMd5((StringExtensions.encodeBase64(query) + "#" + secret)).ToLower();
 		}
 
 		/// <returns>

@@ -21,7 +21,7 @@ namespace Allelor.Core.Support
         /// </summary>  
         /// <typeparam name="TAttribute">特性类类型</typeparam>  
         /// <typeparam name="TReturn">返回值类型</typeparam>  
-        /// <param name="modelType">类类型（例如：typeof(ExampleClass)）</param>  
+        /// <param name="sourceType">类类型（例如：typeof(ExampleClass)）</param>  
         /// <param name="attributeValueAction"></param>  
         /// <returns></returns>  
         public static TReturn GetCustomAttributeValue<TAttribute, TReturn>(this Type sourceType, Func<TAttribute, TReturn> attributeValueAction) where TAttribute : Attribute
@@ -36,7 +36,7 @@ namespace Allelor.Core.Support
         /// </summary>  
         /// <typeparam name="TAttribute">特性类类型</typeparam>  
         /// <typeparam name="TReturn">返回值类型</typeparam>  
-        /// <param name="modelType">类类型（例如：typeof(ExampleClass)）</param>  
+        /// <param name="sourceType">类类型（例如：typeof(ExampleClass)）</param>  
         /// <param name="propertyName">属性名称（例如："StudentName"）</param>  
         /// <param name="attributeValueAction"></param>  
         /// <returns></returns>  
@@ -59,10 +59,10 @@ namespace Allelor.Core.Support
         private static TReturn _GetAttributeValue<TAttribute, TReturn>(Type sourceType, Func<TAttribute, TReturn> attributeValueAction, string propertyName) where TAttribute : Attribute
         {
             string key = BuildKey<TAttribute>(sourceType, propertyName) + "#" + attributeValueAction.Method.MethodHandle.Value;
-            TReturn attribute = GetValue(sourceType, attributeValueAction, propertyName);
-            if (attribute != null)
+            TReturn value = GetValue(sourceType, attributeValueAction, propertyName);
+            if (value != null)
             {
-                var cache = _Cache.GetOrAdd(key, k => attribute);
+                var cache = _Cache.GetOrAdd(key, k => value);
                 if (cache is TReturn)
                 {
                     return (TReturn)_Cache[key];
@@ -98,24 +98,24 @@ namespace Allelor.Core.Support
         /// <param name="propertyName"></param>  
         /// <param name="attributeValueAction"></param>  
         /// <returns></returns>  
-        private static TReturn GetValue<TAttribute, TReturn>(this Type type, Func<TAttribute, TReturn> attributeValueAction, string name)
+        private static TReturn GetValue<TAttribute, TReturn>(this Type type, Func<TAttribute, TReturn> attributeValueAction, string propertyName)
               where TAttribute : Attribute
         {
             TAttribute attribute = default(TAttribute);
-            if (string.IsNullOrEmpty(name))
+            if (string.IsNullOrEmpty(propertyName))
             {
                 attribute = type.GetCustomAttribute<TAttribute>(false);
             }
             else
             {
-                var s = type.GetProperty(name);
-                if (s != null)
+                var property = type.GetProperty(propertyName);
+                if (property != null)
                 {
-                    attribute = s.GetCustomAttribute<TAttribute>(false);
+                    attribute = property.GetCustomAttribute<TAttribute>(false);
                 }
                 else
                 {
-                    var field = type.GetField(name);
+                    var field = type.GetField(propertyName);
                     if (field != null)
                     {
                         attribute = field.GetCustomAttribute<TAttribute>(false);

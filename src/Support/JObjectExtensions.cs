@@ -35,20 +35,20 @@ namespace Allelor.Core.Support
         {
             Dictionary<string, object> datas = new Dictionary<string, object>();
 
-            IEnumerable<JProperty> prs = obj.Properties();
-            foreach (JProperty pr in prs)
+            IEnumerable<JProperty> properties = obj.Properties();
+            foreach (JProperty property in properties)
             {
-                if (pr.Value.GetType().Equals(typeof(JArray)))
+                if (property.Value.GetType().Equals(typeof(JArray)))
                 {
-                    datas.Add(pr.Name, convertJArray((JArray)pr.Value));
+                    datas.Add(property.Name, convertJArray((JArray)property.Value));
                 }
-                else if (pr.Value.GetType().Equals(typeof(JObject)))
+                else if (property.Value.GetType().Equals(typeof(JObject)))
                 {
-                    datas.Add(pr.Name, ((JObject)pr.Value).ToDictionary());
+                    datas.Add(property.Name, ((JObject)property.Value).ToDictionary());
                 }
                 else
                 {
-                    datas.Add(pr.Name, pr.Value.ToString());
+                    datas.Add(property.Name, property.Value.ToString());
                 }
             }
             return datas;

@@ -26,20 +26,20 @@ namespace Allelor.Core.Support
         }
         public string toSql()
         {
-            string r = sql;
+            string result = sql;
             // A null or empty condition adds no WHERE, so "SELECT * FROM t" with "a=1" gives
             // "SELECT * FROM t WHERE a=1".
             if (condition != null && condition != "")
             {
-                r += $@" WHERE " + condition;
+                result += $@" WHERE " + condition;
             }
             // ORDER BY must follow WHERE; a null or empty sort adds nothing.
             if (sortRules != null && sortRules != "")
             {
-                r += $@" ORDER BY " + sortRules;
+                result += $@" ORDER BY " + sortRules;
             }
 
-            return r;
+            return result;
         }
     }
 }

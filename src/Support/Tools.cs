@@ -13,19 +13,19 @@ namespace Allelor.Core.Support
         /// </summary>
         public static string createRandomString(int length, bool useNum = true, bool useLow = true, bool useUpp = true, bool useSpe = false,string custom="")
         {
-            string s = null;
-            string str = custom ;
-            if (useNum) { str += "0123456789"; }
-            if (useLow) {  str += "abcdefghijklmnopqrstuvwxyz"; }
-            if (useUpp) { str += "ABCDEFGHIJKLMNOPQRSTUVWXYZ"; }
-            if (useSpe) { str += "!\"#$%&'()*+,-./:;<=>?@[\\]^_`{|}~"; }
+            string result = null;
+            string pool = custom ;
+            if (useNum) { pool += "0123456789"; }
+            if (useLow) {  pool += "abcdefghijklmnopqrstuvwxyz"; }
+            if (useUpp) { pool += "ABCDEFGHIJKLMNOPQRSTUVWXYZ"; }
+            if (useSpe) { pool += "!\"#$%&'()*+,-./:;<=>?@[\\]^_`{|}~"; }
             for (int i = 0; i < length; i++)
             {
                // RandomNumberGenerator gives a uniform index over the pool, so characters listed
                // twice (custom overlapping a set) are picked more often.
-               s += str.Substring(System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, str.Length), 1);
+               result += pool.Substring(System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, pool.Length), 1);
             }
-            return s;
+            return result;
         }
 
         // 本机、内网、链路本地与未指定地址

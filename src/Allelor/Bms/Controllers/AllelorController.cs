@@ -30,20 +30,20 @@ namespace Allelor.Bms.Controllers
             using HttpWebResponse res = (HttpWebResponse)req.GetResponse();
             Stream stream = res.GetResponseStream();
             byte[] buffer = new byte[1024];
-            int correctLength = stream.Read(buffer, 0, buffer.Length);
+            int readLength = stream.Read(buffer, 0, buffer.Length);
             var bodyControl = HttpContext.Features.Get<IHttpBodyControlFeature>();
             if (bodyControl != null) bodyControl.AllowSynchronousIO = true;
-            Stream fs = Response.Body;
-            while (correctLength > 0)
+            Stream responseBody = Response.Body;
+            while (readLength > 0)
             {
-                fs.Write(buffer, 0, correctLength);
-                correctLength = stream.Read(buffer, 0, buffer.Length);
+                responseBody.Write(buffer, 0, readLength);
+                readLength = stream.Read(buffer, 0, buffer.Length);
             }
             //完成下载
             stream.Close();
             stream.Dispose();
 
-            fs.Flush();
+            responseBody.Flush();
         }
 
         [HttpGet("file/download")]
@@ -58,20 +58,20 @@ namespace Allelor.Bms.Controllers
             Stream stream = res.GetResponseStream();
 
             byte[] buffer = new byte[1024];
-            int correctLength = stream.Read(buffer, 0, buffer.Length);
+            int readLength = stream.Read(buffer, 0, buffer.Length);
             var bodyControl = HttpContext.Features.Get<IHttpBodyControlFeature>();
             if (bodyControl != null) bodyControl.AllowSynchronousIO = true;
-            Stream fs = Response.Body;
-            while (correctLength > 0)
+            Stream responseBody = Response.Body;
+            while (readLength > 0)
             {
-                fs.Write(buffer, 0, correctLength);
-                correctLength = stream.Read(buffer, 0, buffer.Length);
+                responseBody.Write(buffer, 0, readLength);
+                readLength = stream.Read(buffer, 0, buffer.Length);
             }
             //完成下载
             stream.Close();
             stream.Dispose();
 
-            fs.Flush();
+            responseBody.Flush();
         }
     }
 }
