@@ -60,21 +60,19 @@ namespace Allelor.Core
                 string requestMethod = context.Request.Method;
                 IPAddress clientIP = context.Connection.RemoteIpAddress;
 
-                string msg = "【 Method 】" + requestMethod + "";
-                msg += "\r\n【 ServerIP 】" + context.Request.Host.ToString() + "";
-                msg += "\r\n【 ClientIP 】" + clientIP?.ToString() + "";
+                string msg = "【 Method 】" + requestMethod;
+                msg += "\r\n【 ServerIP 】" + context.Request.Host.ToString();
+                msg += "\r\n【 ClientIP 】" + clientIP?.ToString();
                 msg += "\r\n【 RequestPath 】" + context.Request.Path;
 
-                if (requestMethod.ToString().ToLower() == "get")
+                if (requestMethod.ToLower() == "get")
                 {
 
                     if (!string.IsNullOrEmpty(context.Request.QueryString.ToString()))
-                        msg += "\r\n【 QueryString 】: " + context.Request.QueryString.ToString() + "";
+                        msg += "\r\n【 QueryString 】: " + context.Request.QueryString.ToString();
                 }
                 else
                 {
-                    string contentType =context.Request.ContentType?.ToString().ToLower();
-
                     if (context.Request.HasJsonContentType())
                     {
                         context.Request.Body.Position = 0;

@@ -41,27 +41,27 @@ namespace Allelor.Core
                         {
                             if (property.PropertyType == typeof(int))
                             {
-                                property.SetValue(instance, int.Parse(value.ToString()));
+                                property.SetValue(instance, int.Parse(value));
                             }
                             else if (property.PropertyType == typeof(long))
                             {
-                                property.SetValue(instance, long.Parse(value.ToString()));
+                                property.SetValue(instance, long.Parse(value));
                             }
                             else if (property.PropertyType == typeof(float))
                             {
-                                property.SetValue(instance, float.Parse(value.ToString()));
+                                property.SetValue(instance, float.Parse(value));
                             }
                             else if (property.PropertyType == typeof(double))
                             {
-                                property.SetValue(instance, double.Parse(value.ToString()));
+                                property.SetValue(instance, double.Parse(value));
                             }
                             else if (property.PropertyType == typeof(String))
                             {
-                                property.SetValue(instance, value.ToString());
+                                property.SetValue(instance, value);
                             }
                             else if (property.PropertyType == typeof(bool))
                             {
-                                property.SetValue(instance, string.Equals(value.ToString(), "True", StringComparison.OrdinalIgnoreCase));
+                                property.SetValue(instance, string.Equals(value, "True", StringComparison.OrdinalIgnoreCase));
                             }
                         }
                     }

@@ -39,9 +39,8 @@ namespace Allelor.Core.Filters
 					dictionary.Add(item.Key, (string)item.Value);
 				}
 
-				if (requestMethod.ToString().ToLower() != "get")
+				if (requestMethod.ToLower() != "get")
 				{
-					string contentType = context.HttpContext.Request.ContentType?.ToString().ToLower();
 					if (context.HttpContext.Request.HasJsonContentType())
 					{
 						context.HttpContext.Request.EnableBuffering();

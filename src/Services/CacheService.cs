@@ -29,7 +29,7 @@ namespace Allelor.Core.Services
             {
                return default(T);
             }
-            long time = (long)((DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds);
+            long time = (long)((DateTime.Now.ToUniversalTime() - DateTime.UnixEpoch).TotalMilliseconds);
             // Valid while elapsed < expire, so with expire 0 the entry is never returned.
             if (result != null && time - result.time < result.expire)
             {
@@ -42,7 +42,7 @@ namespace Allelor.Core.Services
     {
         public CacheData(long expire, T data)
         {
-            this.time = (long)((DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds);
+            this.time = (long)((DateTime.Now.ToUniversalTime() - DateTime.UnixEpoch).TotalMilliseconds);
             this.expire = expire;
             this.data = data;
         }

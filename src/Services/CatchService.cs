@@ -22,7 +22,7 @@ namespace Allelor.Core.Services
             {
                 return default;
             }
-            long nowtime = (long)(DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            long nowtime = (long)(DateTime.Now.ToUniversalTime() - DateTime.UnixEpoch).TotalMilliseconds;
             // Fresh only while age in milliseconds is below expire: stored at 1000 with expire
             // 500, a read at 1499 returns the value and one at 1500 returns default; zero or
             // negative expire never returns it.
@@ -38,7 +38,7 @@ namespace Allelor.Core.Services
     {
         public CatchData(long expire, T data)
         {
-            this.time = (long)(DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            this.time = (long)(DateTime.Now.ToUniversalTime() - DateTime.UnixEpoch).TotalMilliseconds;
             this.expire = expire;
             this.data = data;
         }

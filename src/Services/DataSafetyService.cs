@@ -35,8 +35,7 @@ namespace Allelor.Core.Services
                 StringBuilder sb = new StringBuilder();
                 for (var i = 0; i < diff; i++)
                 {
-                    int x = 65 + i;
-                    sb.Append((char)x);
+                    sb.Append((char)('A' + i));
                 }
                 return secret + sb.ToString();
             }
@@ -65,8 +64,7 @@ namespace Allelor.Core.Services
                             // it.
                             swEncrypt.Write(input);
                         }
-                        var encryptedData = msEncrypt.ToArray();
-                        return Convert.ToBase64String(encryptedData);
+                        return Convert.ToBase64String(msEncrypt.ToArray());
                     }
 
                 }
@@ -86,8 +84,7 @@ namespace Allelor.Core.Services
                         using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                         using (var srDecrypt = new StreamReader(csDecrypt))
                         {
-                            string decryptedInput = srDecrypt.ReadToEnd();
-                            return decryptedInput;
+                            return srDecrypt.ReadToEnd();
                         }
 
                     }

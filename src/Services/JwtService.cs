@@ -39,7 +39,7 @@ namespace Allelor.Core.Services {
 											   expires: DateTime.UtcNow.AddSeconds(expiresIn * 60),
 											   signingCredentials: new SigningCredentials(signingKey, SecurityAlgorithms.HmacSha256)
 
-				)).ToString();
+				));
 		}
 
 

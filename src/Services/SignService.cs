@@ -29,7 +29,7 @@ namespace Allelor.Core.Services
 		public string create(Dictionary<string, string> paramList) {
 			if (string.IsNullOrEmpty(secret))
 				throw new Exception("未配置签名密钥！");
-			string[] keys = (from k in paramList.Keys select k).ToArray();
+			string[] keys = paramList.Keys.ToArray();
 			string query = "";
 			Array.Sort(keys, string.CompareOrdinal);
 			foreach (string key in keys)
@@ -78,9 +78,7 @@ namespace Allelor.Core.Services
 
 		public bool verify(Dictionary<string, string> paramList)
 		{
-			(bool status,int code) = fullVerify(paramList);
-
-			return status;
+			return fullVerify(paramList).status;
 		}
 	}
 }

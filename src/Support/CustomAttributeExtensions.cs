@@ -63,9 +63,9 @@ namespace Allelor.Core.Support
             if (value != null)
             {
                 var cache = _Cache.GetOrAdd(key, k => value);
-                if (cache is TReturn)
+                if (cache is TReturn cached)
                 {
-                    return (TReturn)_Cache[key];
+                    return cached;
                 }
             }
             // 避免返回null值  

@@ -8,8 +8,6 @@ namespace Allelor.Core.Support
         private string sql;
         private string condition;
         private string sortRules;
-        private string pageNo = "1";
-        private string recCount = "1000";
         public SqlBuilder(string sql)
         {
             this.sql = sql;
@@ -31,12 +29,12 @@ namespace Allelor.Core.Support
             // "SELECT * FROM t WHERE a=1".
             if (condition != null && condition != "")
             {
-                result += $@" WHERE " + condition;
+                result += " WHERE " + condition;
             }
             // ORDER BY must follow WHERE; a null or empty sort adds nothing.
             if (sortRules != null && sortRules != "")
             {
-                result += $@" ORDER BY " + sortRules;
+                result += " ORDER BY " + sortRules;
             }
 
             return result;

@@ -14,8 +14,7 @@ namespace Allelor.Core.Support.Security
             using (MD5 md5 = MD5.Create())
             {
                 byte[] hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(value));
-                string hashString = BitConverter.ToString(hashBytes);
-                return hashString.Replace("-", "");
+                return BitConverter.ToString(hashBytes).Replace("-", "");
             }
         }
     }

@@ -23,9 +23,8 @@ namespace Allelor.Bms.Controllers
         {
             Response.ContentType = "image/jpeg";
             //这里可以是任意图片类型
-            HttpWebRequest req = null;
             Tools.checkProxyUrl(path, allowedHosts);
-            req = (HttpWebRequest)WebRequest.Create(path);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(path);
             req.Timeout = 5000;
             using HttpWebResponse res = (HttpWebResponse)req.GetResponse();
             Stream stream = res.GetResponseStream();
@@ -50,9 +49,8 @@ namespace Allelor.Bms.Controllers
         public void download([FromQuery] string path)
         {
             Response.ContentType = "application/octet-stream";
-            HttpWebRequest req = null;
             Tools.checkProxyUrl(path, allowedHosts);
-            req = (HttpWebRequest)WebRequest.Create(path);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(path);
             req.Timeout = 5000;
             using HttpWebResponse res = (HttpWebResponse)req.GetResponse();
             Stream stream = res.GetResponseStream();
